@@ -12,5 +12,5 @@ public sealed record LicenceResult(
     /// <summary>
     /// Offline verification counts as activated, the same as an online check.
     /// </summary>
-    public bool IsActivated => Status is LicenceStatus.Activated or LicenceStatus.OfflineVerified;
+    public bool IsActivated => Status is LicenceStatus.Activated or LicenceStatus.OfflineGrace;
 }

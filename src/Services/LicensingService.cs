@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using System.Media;
 using System.Security.Principal;
 using MelviVia.Windows.Models;
-using MelviVia.Windows.Utilities;
 
 namespace MelviVia.Windows.Services;
 
