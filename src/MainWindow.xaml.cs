@@ -8,11 +8,18 @@ public partial class MainWindow : Window
     readonly LicensingService _licensing = ((App)Application.Current).Licensing;
     // The saved calendar link is refreshed on load and every 15 minutes after.
     readonly DispatcherTimer _calendarTimer = new() { Interval = TimeSpan.FromMinutes(15) };
-    public MainWindow() { InitializeComponent(); DataContext = _viewModel; _calendarTimer.Tick += async (_, _) => await _viewModel.RefreshSavedCalendarAsync(); }
+    // Each second the due reminders are shown, and the next action and countdowns kept current.
+    readonly DispatcherTimer _reminderTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    public MainWindow()
+    {
+        InitializeComponent(); DataContext = _viewModel;
+        _calendarTimer.Tick += async (_, _) => await _viewModel.RefreshSavedCalendarAsync();
+        _reminderTimer.Tick += (_, _) => { foreach (var alert in _viewModel.GetDueAlerts(DateTimeOffset.Now)) new ReminderWindow(alert).Show(); };
+    }
     async void Window_Loaded(object sender, RoutedEventArgs e)
     {
         ShowLicence(_licensing.GetStoredStatus());
-        _calendarTimer.Start();
+        _calendarTimer.Start(); _reminderTimer.Start();
         ShowLicence(await _licensing.VerifyOnLaunchAsync());
         await _viewModel.RefreshSavedCalendarAsync();
     }
