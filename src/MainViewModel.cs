@@ -25,6 +25,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public IReadOnlyList<string> TimeOptions { get; } = Enumerable.Range(0, 48).Select(i => TimeOnly.MinValue.AddMinutes(i * 30).ToString("HH:mm")).ToList();
     public ICommand AddLessonCommand { get; }
     public ICommand ImportCalendarCommand { get; }
+    public ICommand ImportOutlookCommand { get; }
     public ICommand LoadCalendarLinkCommand { get; }
     public ICommand RefreshCalendarLinkCommand { get; }
     public ICommand SelectScheduleViewCommand { get; }
@@ -47,6 +48,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         _scheduleView = "Compact";
         AddLessonCommand = new RelayCommand(AddLesson);
         ImportCalendarCommand = new AsyncCommand(ImportCalendarAsync);
+        ImportOutlookCommand = new AsyncCommand(ImportOutlookAsync);
         LoadCalendarLinkCommand = new AsyncCommand(LoadCalendarLinkAsync);
         RefreshCalendarLinkCommand = new AsyncCommand(RefreshCalendarLinkAsync);
         SelectScheduleViewCommand=new RelayCommand<string>(SelectScheduleView);
@@ -70,6 +72,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
         if(dialog.ShowDialog()!=true)return;
         try{LoadLessons(await IcsCalendarClient.ReadTodayAsync(dialog.FileName),"Imported");}
         catch(Exception exception){ConnectionStatus="Calendar import failed."; NextActionText=exception.Message;}
+    }
+
+    private async Task ImportOutlookAsync()
+    {
+        try{LoadLessons(await new OutlookDesktopCalendarClient().ReadTodayAsync(),"Imported from Outlook");}
+        catch(Exception exception){ConnectionStatus="Outlook import failed."; NextActionText=exception.Message;}
     }
 
     private Task LoadCalendarLinkAsync() => LoadCalendarLinkAsync(false);

@@ -39,6 +39,18 @@ public class MainViewModelTests
     }
 
     [Fact]
+    public async Task ImportOutlook_WithoutClassicOutlookKeepsPlannedLessons()
+    {
+        var model = Planned(("Ana", "10:00", 30));
+        var failed = new TaskCompletionSource();
+        model.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(MainViewModel.NextActionText)) failed.TrySetResult(); };
+        model.ImportOutlookCommand.Execute(null);
+        await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("Outlook import failed.", "Classic Outlook is not installed."), (model.ConnectionStatus, model.NextActionText));
+        Assert.Equal("Ana", Assert.Single(model.Lessons).StudentName);
+    }
+
+    [Fact]
     public void GetDueAlerts_RaisesEachStageOnceAndDropsMissedOnes()
     {
         var model = Planned(("Ana", "10:00", 30), ("Ben", "10:30", 30));
