@@ -8,7 +8,7 @@ namespace MelviVia.Windows.Models;
 public sealed record LessonDisplayItem(
     DateTimeOffset StartTime,
     string StudentName,
-    string StatusText,
+    string Platform,
     string State,
     string Detail,
     string Badge);

@@ -30,8 +30,8 @@ public sealed class OutlookDesktopCalendarClient
 
             // Must be set before Restrict and after Sort so recurring meetings expand into today's
             // occurrences.
-            items.IncludeRecurrences = true;
             items.Sort("[Start]");
+            items.IncludeRecurrences = true;
 
             var today = DateTime.Today;
 

@@ -79,7 +79,7 @@ public class MainViewModelTests
         Assert.Equal(
             [("Ana", "Completed", "Completed", ""), ("Ben", "Busy", "Busy until 09:30", "BUSY"), ("Cleo", "Next", "Starts in 50 min", "NEXT"), ("Dan", "Later", "Starts 11:00", "")],
             model.Lessons.Select(x => (x.StudentName, x.State, x.Detail, x.Badge)));
-        Assert.Equal("Manual lesson", model.Lessons[0].StatusText);
+        Assert.Equal("Manual lesson", model.Lessons[0].Platform);
 
         model.SelectScheduleViewCommand.Execute("Compact");
         model.GetDueAlerts(Today(9, 10));
