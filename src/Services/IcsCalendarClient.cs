@@ -106,8 +106,8 @@ public static class IcsCalendarClient
         if (!item.TryGetValue("RRULE", out var rule) || !OccursToday(rule, start, today)) return [];
         // A recurrence keeps the original clock time and offset, moved onto today, with the same
         // length as the first occurrence.
-        var t = new DateTimeOffset(today.Date.Add(start.TimeOfDay), start.Offset);
-        return [new Lesson(summary, t, t.Add(end - start), location)];
+        var occurrenceStart = new DateTimeOffset(today.Date.Add(start.TimeOfDay), start.Offset);
+        return [new Lesson(summary, occurrenceStart, occurrenceStart.Add(end - start), location)];
     }
 
     private static bool IsExcludedToday(IReadOnlyDictionary<string, string> item, DateTimeOffset today)
